@@ -1,0 +1,27 @@
+namespace InterpolationTest
+{
+    /// <summary>
+    /// A 2D vector; a struct, so each field that holds one keeps its own copy.
+    /// </summary>
+    public struct Vector2D
+    {
+        public double X;
+        public double Y;
+
+        public Vector2D(double x, double y)
+        {
+            X = x;
+            Y = y;
+        }
+
+        public static Vector2D operator +(Vector2D a, Vector2D b)
+        {
+            return new Vector2D(a.X + b.X, a.Y + b.Y);
+        }
+
+        public static Vector2D operator *(Vector2D a, double s)
+        {
+            return new Vector2D(a.X * s, a.Y * s);
+        }
+    }
+}
