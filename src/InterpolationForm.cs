@@ -108,8 +108,7 @@ namespace InterpolationTest
             Rectangle srect = new Rectangle((int)sc.X - 8, (int)sc.Y - 8, 16, 16);
             g.DrawEllipse(Pens.Blue, srect);
 
-            // These loops stop at Count - 1, so the newest snapshot in each list is not drawn.
-            for (int i = 0; i < clientSim.snapshots.Count - 1; i++)
+            for (int i = 0; i < clientSim.snapshots.Count; i++)
             {
                 Snapshot x = clientSim.snapshots[i];
                 sc = worldToScreen(x.m_pos);
@@ -117,7 +116,7 @@ namespace InterpolationTest
                 g.DrawRectangle(Pens.Gray, srect);
             }
 
-            for (int i = 0; i < serverSim.snapshots.Count - 1; i++)
+            for (int i = 0; i < serverSim.snapshots.Count; i++)
             {
                 Snapshot x = serverSim.snapshots[i];
                 sc = worldToScreen(x.m_pos);

@@ -193,5 +193,25 @@ namespace InterpolationTest.Tests
                 Assert.Equal(100.0 * (1.0 + SystemInformation.MouseWheelScrollLines * 0.1), Field<double>(form, "cameraScale"), 9);
             }
         }
+
+        [Fact]
+        public void EverySnapshotIsDrawn()
+        {
+            using (InterpolationForm form = new InterpolationForm())
+            using (Bitmap bitmap = new Bitmap(form.Width, form.Height))
+            using (Graphics g = Graphics.FromImage(bitmap))
+            {
+                Vector2D inFlight = new Vector2D(0.25, 0.3);
+                Vector2D received = new Vector2D(-0.25, 0.3);
+                Field<ServerSim>(form, "serverSim").snapshots.Add(new Snapshot { m_pos = inFlight });
+                Field<ClientSim>(form, "clientSim").snapshots.Add(new Snapshot { m_pos = received });
+                Call(form, "OnPaint", new PaintEventArgs(g, form.ClientRectangle));
+
+                Vector2D black = (Vector2D)Call(form, "worldToScreen", inFlight);
+                Vector2D gray = (Vector2D)Call(form, "worldToScreen", received);
+                Assert.Equal(Color.Black.ToArgb(), bitmap.GetPixel((int)black.X - 3, (int)black.Y).ToArgb());
+                Assert.Equal(Color.Gray.ToArgb(), bitmap.GetPixel((int)gray.X - 2, (int)gray.Y).ToArgb());
+            }
+        }
     }
 }
