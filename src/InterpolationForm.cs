@@ -153,10 +153,10 @@ namespace InterpolationTest
         
         private void InterpolationForm_MouseWheel(Object sender, MouseEventArgs e)
         {
-            // 120 units of Delta make one notch; each scrolled line changes the zoom by 10%, so
-            // one notch at 3 lines gives about 1.3x.
+            // 120 units of Delta make one notch; each scrolled line up adds 10% to the zoom, so
+            // one notch at 3 lines gives about 1.3x, and scrolling down divides by the same factor.
             double notches = (double)e.Delta * (double)SystemInformation.MouseWheelScrollLines / 120.0;
-            cameraScale *= 1.0 + notches * 0.1;
+            cameraScale *= notches >= 0.0 ? 1.0 + notches * 0.1 : 1.0 / (1.0 - notches * 0.1);
         }
 
         private void InterpolationForm_KeyPress(Object sender, KeyPressEventArgs e)

@@ -191,6 +191,10 @@ namespace InterpolationTest.Tests
                 Xdo("click 4");
                 PumpUntil(() => Field<double>(form, "cameraScale") != 100.0);
                 Assert.Equal(100.0 * (1.0 + SystemInformation.MouseWheelScrollLines * 0.1), Field<double>(form, "cameraScale"), 9);
+                // Scrolling down undoes the notch up, and never takes the zoom to zero or below.
+                Xdo("click 5");
+                PumpUntil(() => Field<double>(form, "cameraScale") < 101.0);
+                Assert.Equal(100.0, Field<double>(form, "cameraScale"), 9);
             }
         }
 
