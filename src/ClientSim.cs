@@ -194,13 +194,11 @@ namespace InterpolationTest
                 Snapshot b = snapshots[snapID + 1];
                 double delta = Math.Abs(renderTime - b.m_time);
                 // Find actual lerp progress
-                Debug.WriteLine(string.Concat("delta: ", delta));
+                Debug.WriteLine("delta: " + delta);
                 // Lerp
-                double f = delta;
-                double dt = elapsed;
                 // Clamped because delta is not limited to [0,1], so Math.Pow alone could give rf
                 // outside that range.
-                double rf = 1.0 - Math.Pow(f, dt);
+                double rf = 1.0 - Math.Pow(delta, elapsed);
                 rf = Math.Max(rf, 0.0);
                 rf = Math.Min(rf, 1.0);
                 renderPos2 = renderPos2 * (1.0 - rf) + b.m_pos * rf;
