@@ -65,15 +65,15 @@ namespace InterpolationTest
             }
             // The camera follows the client's local position plus the user's pan offset.
             cameraPos = clientSim.renderPos1 + cameraOffset;
-            this.Text = "Interpolation latency = " + ((Int32)(serverSim.currentLag * 1000.0) + " ms | Time smoothing: " + (clientSim.smoothTimerState ? "yes" : "no"));
+            this.Text = "Interpolation latency = " + (int)(serverSim.currentLag * 1000.0) + " ms | Time smoothing: " + (clientSim.smoothTimerState ? "yes" : "no");
         }
         
         Vector2D worldToScreen(Vector2D pos)
         {
             // Subtracts 16 from each side so the centre is roughly the middle of the client area
             // inside the window frame.
-            double width = (double)(Width - 16);
-            double height = (double)(Height - 16);
+            double width = Width - 16;
+            double height = Height - 16;
             double halfWidth = width * 0.5;
             double halfHeight = height * 0.5;
 
@@ -155,7 +155,7 @@ namespace InterpolationTest
         {
             // 120 units of Delta make one notch; each scrolled line up adds 10% to the zoom, so
             // one notch at 3 lines gives about 1.3x, and scrolling down divides by the same factor.
-            double notches = (double)e.Delta * (double)SystemInformation.MouseWheelScrollLines / 120.0;
+            double notches = e.Delta * SystemInformation.MouseWheelScrollLines / 120.0;
             cameraScale *= notches >= 0.0 ? 1.0 + notches * 0.1 : 1.0 / (1.0 - notches * 0.1);
         }
 
