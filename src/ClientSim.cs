@@ -179,9 +179,8 @@ namespace InterpolationTest
                 if (snapshots.Count > 0) 
                 {
                     Snapshot a = snapshots[snapshots.Count - 1];
-                    // Despite the name, this is in seconds, because snapshot times are in seconds.
-                    double msElapsed = renderTime - a.m_time;
-                    renderPos2 = a.m_pos + a.m_vel * msElapsed;
+                    double secondsElapsed = renderTime - a.m_time;
+                    renderPos2 = a.m_pos + a.m_vel * secondsElapsed;
                 }
             }
             else
