@@ -105,9 +105,9 @@ namespace InterpolationTest
 
             double avg = avgLatency / Settings.sampleAmmount;
             double deltaRenderTargetTime = Math.Abs(renderTime - targetTime);
-            // Retargets only after extrapolating for at least exptapoTime seconds, or when render
-            // time has drifted more than reactDifference from the target.
-            if (swex.Elapsed.TotalMilliseconds / 1000.0 >= Settings.exptapoTime || deltaRenderTargetTime > Settings.reactDifference)
+            // Retargets only after extrapolating for at least extrapolationTime seconds, or when
+            // render time has drifted more than reactDifference from the target.
+            if (swex.Elapsed.TotalMilliseconds / 1000.0 >= Settings.extrapolationTime || deltaRenderTargetTime > Settings.reactDifference)
             {
                 targetTime = (clientTime - avg) - Settings.timeOffset;
                 Debug.WriteLine("setTargetTime: SET");

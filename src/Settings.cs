@@ -17,7 +17,7 @@ namespace InterpolationTest
         /// Size of the latency ring buffer; it must be at least 1.
         /// </summary>
         public static int sampleAmmount = 20;
-        public static double exptapoTime = 0.01;
+        public static double extrapolationTime = 0.01;
         public static double reactDifference = 0.06;
 
 
